@@ -123,29 +123,33 @@ namespace InstallDBHelper
         public static void StartSqlServerInstance(String strInstanceName)
         {
             // Named instances run as the service MSSQL$<instance>, on the local machine.
-            var sc = new ServiceController("MSSQL$" + strInstanceName, Environment.MachineName);
-            // Only a stopped or stopping service is started; a running, paused or start-pending
-            // service is left alone.
-            if (sc.Status.Equals(ServiceControllerStatus.Stopped) || sc.Status.Equals(ServiceControllerStatus.StopPending))
+            using (var sc = new ServiceController("MSSQL$" + strInstanceName, Environment.MachineName))
             {
-                try
+                // Only a stopped or stopping service is started; a running, paused or start-pending
+                // service is left alone.
+                if (sc.Status.Equals(ServiceControllerStatus.Stopped) || sc.Status.Equals(ServiceControllerStatus.StopPending))
                 {
-                    // Start failures are only logged, and the wait below still runs, so the method
-                    // never throws and callers cannot tell whether the service came up.
-                    sc.Start();
-                }
-                catch (Exception e)
-                {
-                    Utility.LogMsg(String.Format("Exception [{0}] while starting SQL service controller", e.Message));
-                }
-                try
-                {
-                    // Waits at most 10 seconds; a timeout is logged and swallowed.
-                    sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
-                }
-                catch (Exception e)
-                {
-                    Utility.LogMsg(String.Format("Exception [{0}] while waiting for SQL service controller to start", e.Message));                    
+                    try
+                    {
+                        // Start failures are only logged, and the wait below still runs, so the method
+                        // never throws and callers cannot tell whether the service came up. A stopping
+                        // service is first waited for until it has stopped, since only then can it start.
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 10));
+                        sc.Start();
+                    }
+                    catch (Exception e)
+                    {
+                        Utility.LogMsg(String.Format("Exception [{0}] while starting SQL service controller", e.Message));
+                    }
+                    try
+                    {
+                        // Waits at most 10 seconds; a timeout is logged and swallowed.
+                        sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
+                    }
+                    catch (Exception e)
+                    {
+                        Utility.LogMsg(String.Format("Exception [{0}] while waiting for SQL service controller to start", e.Message));                    
+                    }
                 }
             }
         }
@@ -547,8 +551,14 @@ namespace InstallDBHelper
             {
                 var connection = new ServerConnection(serverName, "sa", oldPassword);
                 connection.Connect();
-                connection.ChangePassword(newPassword);
-                connection.Disconnect();
+                try
+                {
+                    connection.ChangePassword(newPassword);
+                }
+                finally
+                {
+                    connection.Disconnect();
+                }
             }
             catch (Exception e)
             {

@@ -13,7 +13,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : ComponentModel.Component
     {
         private static readonly Dictionary<String, ServiceControllerStatus> States =
             new Dictionary<String, ServiceControllerStatus>(StringComparer.OrdinalIgnoreCase);
