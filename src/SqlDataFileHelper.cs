@@ -103,17 +103,17 @@ namespace InstallDBHelper
 
         private static String GetSQLServerInstancePath(String instanceName)
         {
-            var registryValue = String.Format(SQLServerSetupKey, instanceName);
+            var setupKey = String.Format(SQLServerSetupKey, instanceName);
             // On a 64-bit OS the value is read through the 64-bit view so that a 32-bit process
             // does not get redirected into Wow6432Node.
             if (Utility.Is64BitOperatingSystem())
             {
-                return RegistryWOW6432.GetRegKey64(RegHive.HKEY_LOCAL_MACHINE, registryValue,
+                return RegistryWOW6432.GetRegKey64(RegHive.HKEY_LOCAL_MACHINE, setupKey,
                                                 "SQLPath");
             }
             // Returns an empty string, not null, when the key is missing; the callers treat both
             // the same through IsNullOrEmpty.
-            return GetLocalMachineRegistryKeyStringValue(registryValue, "SQLPath", "");
+            return GetLocalMachineRegistryKeyStringValue(setupKey, "SQLPath", "");
         }
 
         /// <summary>
@@ -461,15 +461,15 @@ namespace InstallDBHelper
                     return false;
                 }
                 // Check if SQL2008 driver is installed
-                var sqlPath = RegistryWOW6432.GetRegKey64(RegHive.HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Microsoft SQL Server 2008 Redist\SQLNCLI10\1033\CurrentVersion",
+                var nativeClientVersion = RegistryWOW6432.GetRegKey64(RegHive.HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Microsoft SQL Server 2008 Redist\SQLNCLI10\1033\CurrentVersion",
                                                                                        "Version");
-                if (String.IsNullOrEmpty(sqlPath))
+                if (String.IsNullOrEmpty(nativeClientVersion))
                 {
                     return false;
                 }
                 // Only a native client version starting with "10" counts, for example
                 // "10.0.1600.22".
-                return sqlPath.StartsWith("10");
+                return nativeClientVersion.StartsWith("10");
             }
             else
             {
