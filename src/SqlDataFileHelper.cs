@@ -29,8 +29,7 @@ namespace InstallDBHelper
         /// <returns>File information in the directory as a list.</returns>
         public virtual FileInfo[] GetDirectoryFiles(string strDirPath)
         {
-            var dir = new DirectoryInfo(strDirPath);
-            return dir.GetFiles();
+            return new DirectoryInfo(strDirPath).GetFiles();
         }
 
         /// <summary>
@@ -213,19 +212,17 @@ namespace InstallDBHelper
         private static String BuildConnectionString(String strInstanceName)
         {
             // Uses Windows authentication against master on the local named instance.
-            String strConnectionString = "server=(local)\\" + strInstanceName + ";Database=Master;Trusted_Connection=yes;";
-            return strConnectionString;
+            return "server=(local)\\" + strInstanceName + ";Database=Master;Trusted_Connection=yes;";
         }
 
         private static String BuildServerConnectionString(String serverName)
         {
             // Logs in as sa with SQL authentication; AttachDatabase masks the password before
             // logging this string.
-            string strConnectionString = String.Format("Data Source=localhost\\{0};" +
-                                                       "Initial Catalog=Master;" +
-                                                       "Persist Security Info=True;" +
-                                                       "User ID=sa;Password=<SA_PASSWORD>", serverName);
-            return strConnectionString;
+            return String.Format("Data Source=localhost\\{0};" +
+                                 "Initial Catalog=Master;" +
+                                 "Persist Security Info=True;" +
+                                 "User ID=sa;Password=<SA_PASSWORD>", serverName);
         }
 
         /// <summary>
